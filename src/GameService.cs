@@ -279,7 +279,8 @@ public class GameService
         process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (log) log.WriteLine(e.Data); };
         // Without this, Exited never fires and the log file stays open.
         process.EnableRaisingEvents = true;
-        process.Exited += (_, _) => { lock (log) log.Dispose(); };
+        // Exited can come before the last output lines; WaitForExit waits for them before the log closes.
+        process.Exited += (_, _) => { process.WaitForExit(); lock (log) log.Dispose(); };
         process.Start();
         // Asynchronous reading may only begin after Start; it keeps the game from blocking on full
         // pipe buffers.

@@ -6,6 +6,7 @@
  * request. Failures surface as AuthException with a message for the player, and unreadable
  * responses become empty JSON objects, so the checks for missing fields catch them too.
  */
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using CmlLib.Core.Auth;

@@ -1,0 +1,40 @@
+using System.Text.RegularExpressions;
+
+namespace Launcher.Tests;
+
+public class TransferMeterTests
+{
+    static int SecondsLeft(string text) => int.Parse(Regex.Match(text, @"осталось (\d+) с$").Groups[1].Value);
+
+    [Fact]
+    public void ReportsAtMostFourTimesASecondAndAlwaysTheEnd()
+    {
+        var meter = new TransferMeter();
+        Assert.Null(meter.Describe(1 << 20, 10 << 20));
+        Thread.Sleep(300);
+        var text = meter.Describe(2 << 20, 10 << 20);
+        Assert.Matches(@"^2 МБ из 10 МБ · .+ МБ/с · осталось \d+ с$", text);
+        Assert.Null(meter.Describe(3 << 20, 10 << 20));
+        Assert.Equal("10 МБ из 10 МБ", meter.Describe(10 << 20, 10 << 20));
+    }
+
+    [Fact]
+    public void SpeedComesFromTheBytesReallyReceived()
+    {
+        var meter = new TransferMeter();
+        meter.Describe(0, 100 << 20, 0);
+        Thread.Sleep(300);
+        // Half the game was already on disk: 50 MB progressed, but only 1 MB came over the network.
+        var text = meter.Describe(50 << 20, 100 << 20, 1 << 20)!;
+        Assert.StartsWith("50 МБ из 100 МБ · ", text);
+        Assert.InRange(SecondsLeft(text), 5, 60);
+    }
+
+    [Fact]
+    public void SizeUsesTheLargestFittingUnit()
+    {
+        Assert.Equal("512 Б", TransferMeter.Size(512));
+        Assert.Matches(@"^1[.,]5 КБ$", TransferMeter.Size(1536));
+        Assert.Equal("5 ГБ", TransferMeter.Size(5L << 30));
+    }
+}

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+
 namespace Launcher.Tests;
 
 public class SelfUpdaterTests
@@ -25,5 +28,26 @@ public class SelfUpdaterTests
         Assert.False(File.Exists(exe + ".old"));
         // A build run from its bin folder never updates itself.
         Assert.False(SelfUpdater.IsUpdateAvailable(manifest));
+    }
+
+    [Fact]
+    public async Task ReplacesTheRunningExeAndKeepsTheOldOneAside()
+    {
+        await using var host = await BackendHost.Start();
+        host.Site.Write("release/Launcher.exe", "new build");
+        using var app = new TempDir();
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "UpdateHost*").Append(typeof(SelfUpdater).Assembly.Location))
+            File.Copy(file, app[Path.GetFileName(file)]);
+        var exe = app[OperatingSystem.IsWindows() ? "UpdateHost.exe" : "UpdateHost"];
+        var original = File.ReadAllBytes(exe);
+
+        var sha1 = Convert.ToHexStringLower(SHA1.HashData("new build"u8));
+        using var process = Process.Start(new ProcessStartInfo(exe, [host.ManifestUrl, "release/Launcher.exe", sha1])
+            { RedirectStandardOutput = true })!;
+        var output = await process.StandardOutput.ReadToEndAsync();
+
+        Assert.Equal("new build", File.ReadAllText(exe));
+        Assert.Equal(original, File.ReadAllBytes(exe + ".old"));
+        Assert.False(File.Exists(exe + ".new"), output);
     }
 }

@@ -259,7 +259,8 @@ public partial class MainWindow : Window
         var progress = Progress();
         try
         {
-            var session = await Session();
+            // Вход проверяется до долгих загрузок; починке он не нужен.
+            var session = repair ? null : await Session();
             _settings.Save();
             await _sync.Sync(_manifest, _cfg.ManifestUrl, Enabled, progress, repair);
             var version = await _game.Install(_manifest, progress, repair);
@@ -270,7 +271,7 @@ public partial class MainWindow : Window
             }
 
             var started = DateTime.UtcNow;
-            var process = await _game.Launch(_manifest, version, session, _settings.RamGb * 1024, _cfg.Name);
+            var process = await _game.Launch(_manifest, version, session!, _settings.RamGb * 1024, _cfg.Name);
             StatusText.Text = "Игра запущена";
             Bar.IsIndeterminate = false;
             _ = UpdatePresence(DateTime.Now);

@@ -19,7 +19,7 @@ public class ModSyncTests
     static void WriteManifest(BackendHost host, params JsonObject[] files) =>
         host.Site.Write("manifest.json", new JsonObject
         {
-            ["minecraft"] = "1.20.1", ["loader"] = "vanilla",
+            ["minecraft"] = "1.20.1", ["loader"] = "vanilla", ["allow_custom_mods"] = true,
             ["strict_dirs"] = new JsonArray("mods"), ["once"] = new JsonArray("config/"),
             ["optional"] = new JsonArray(new JsonObject { ["id"] = "shaders", ["name"] = "Шейдеры" }),
             ["files"] = new JsonArray(files),
@@ -42,6 +42,7 @@ public class ModSyncTests
         game.Write("mods/notes.txt", "mine");   // not a mod file
         game.Write("config/x.toml", "x = 2");   // edited by the player
         game.Write("shaders/s.zip", "s");       // group switched off
+        game.Write("custom-mods/my.jar", "my"); // the player's own mod
 
         var sync = new ModSync(host.Http, game.Path);
         var (manifest, fresh) = await sync.FetchManifest(host.ManifestUrl, "Steve");
@@ -52,6 +53,7 @@ public class ModSyncTests
         Assert.Equal(new string('a', 300_000), game.Read("mods/a.jar"));
         Assert.Equal("c", game.Read("mods/c.jar"));
         Assert.False(File.Exists(game["mods/old.jar"]));
+        Assert.Equal("my", game.Read("mods/my.jar"));
         Assert.True(File.Exists(game["mods/notes.txt"]));
         Assert.Equal("x = 2", game.Read("config/x.toml"));
         Assert.False(File.Exists(game["shaders/s.zip"]));

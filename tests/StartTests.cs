@@ -8,7 +8,7 @@ public class StartTests
         var cfg = LauncherConfig.Load();
         Assert.StartsWith("http://127.0.0.1:", cfg.ManifestUrl);
         Assert.Equal(("standin", 6), (cfg.FolderName, cfg.DefaultRamGb));
-        Assert.NotEmpty(cfg.Links);
+        Assert.Equal("Сайт", cfg.Links[0].Title);
         Assert.Equal("myserver", new LauncherConfig { Name = "My Server!" }.FolderName);
         Assert.Equal("server", new LauncherConfig { Name = "Мой сервер" }.FolderName);
     }

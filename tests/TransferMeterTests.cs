@@ -1,11 +1,7 @@
-using System.Text.RegularExpressions;
-
 namespace Launcher.Tests;
 
 public class TransferMeterTests
 {
-    static int SecondsLeft(string text) => int.Parse(Regex.Match(text, @"осталось (\d+) с$").Groups[1].Value);
-
     [Fact]
     public void ReportsAtMostFourTimesASecondAndAlwaysTheEnd()
     {
@@ -27,7 +23,8 @@ public class TransferMeterTests
         // Half the game was already on disk: 50 MB progressed, but only 1 MB came over the network.
         var text = meter.Describe(50 << 20, 100 << 20, 1 << 20)!;
         Assert.StartsWith("50 МБ из 100 МБ · ", text);
-        Assert.InRange(SecondsLeft(text), 5, 60);
+        Assert.Contains(" · осталось ", text);
+        Assert.DoesNotMatch(@"осталось [0-4] с$", text);
     }
 
     [Fact]

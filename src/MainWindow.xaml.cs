@@ -78,11 +78,14 @@ public partial class MainWindow : Window
 
     private MicrosoftAccount? Account => _settings.Mode == "microsoft" ? _settings.GetMicrosoft() : null;
 
+    /// <summary>Скин текущего игрока; без ника фигура убирается.</summary>
+    private Task LoadSkin() => Skin.Load(_http, Nick is { Length: > 0 } nick ? nick : null);
+
     private async Task Start()
     {
         RefreshShots(null, null);
         _ = UpdatePresence(null);
-        _ = Skin.Load(_http, Nick == "" ? null : Nick);
+        _ = LoadSkin();
         try
         {
             var (m, fresh) = await _sync.FetchManifest(_cfg.ManifestUrl, Nick);
@@ -123,14 +126,14 @@ public partial class MainWindow : Window
                 { Stretch = Stretch.UniformToFill, Opacity = 0.35 };
 
         // Последнее обновление показывается, пока игрок его не увидел.
-        if (m.Changelog?.FirstOrDefault() is { } c && c.Date + c.Note != _settings.SeenChangelog)
+        if (m.Changelog?.FirstOrDefault() is { } c && c.Date + c.Note is var seen && seen != _settings.SeenChangelog)
         {
             ChangelogText.Text = $"Обновление {c.Date}\n{c.Note}"
                 + string.Concat(c.Added.Select(a => "\n+ " + a))
                 + string.Concat(c.Updated.Select(a => "\n* " + a))
                 + string.Concat(c.Removed.Select(a => "\n− " + a));
             ChangelogBox.Visibility = Visibility.Visible;
-            _settings.SeenChangelog = c.Date + c.Note;
+            _settings.SeenChangelog = seen;
             _settings.Save();
         }
 
@@ -190,7 +193,7 @@ public partial class MainWindow : Window
     {
         if (!_ready) return;
         _settings.Nickname = NickBox.Text.Trim();
-        _ = Skin.Load(_http, _settings.Nickname == "" ? null : _settings.Nickname);
+        _ = LoadSkin();
     }
 
     private async void Login(object sender, RoutedEventArgs e)
@@ -228,7 +231,7 @@ public partial class MainWindow : Window
         _settings.Mode = "offline";
         _settings.Save();
         ShowAccount();
-        _ = Skin.Load(_http, Nick == "" ? null : Nick);
+        _ = LoadSkin();
     }
 
     /// <summary>Сессия для запуска: Microsoft с обновлённым токеном или офлайн по нику.</summary>

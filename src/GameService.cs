@@ -281,7 +281,8 @@ public class GameService
         process.EnableRaisingEvents = true;
         // Exited can come before the last output lines; WaitForExit waits for them before the log closes.
         process.Exited += (_, _) => { process.WaitForExit(); lock (log) log.Dispose(); };
-        process.Start();
+        // A process that fails to start never exits, so the log is closed here.
+        try { process.Start(); } catch { log.Dispose(); throw; }
         // Asynchronous reading may only begin after Start; it keeps the game from blocking on full
         // pipe buffers.
         process.BeginOutputReadLine();

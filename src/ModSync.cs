@@ -75,11 +75,11 @@ public class Manifest
     public string LoaderVersion { get; set; }
     public ServerAddress Server { get; set; }
     /// <summary>Папки, из которых удаляется всё, чего нет в манифесте</summary>
-    public List<string> StrictDirs { get; set; }
+    public List<string> StrictDirs { get; set; } = [];
     /// <summary>Пути, которые качаются лишь если файла нет вовсе (кроме проверки файлов)</summary>
-    public List<string> Once { get; set; }
+    public List<string> Once { get; set; } = [];
     /// <summary>Доп. JVM-аргументы</summary>
-    public List<string> JvmArgs { get; set; }
+    public List<string> JvmArgs { get; set; } = [];
     public List<NewsItem> News { get; set; }
     public string Background { get; set; }
     public List<ManifestFile> Files { get; set; }
@@ -369,10 +369,11 @@ public class ModSync(HttpClient http, string gameDir)
     private System.Collections.Concurrent.ConcurrentDictionary<string, HashEntry> _hashes;
 
     /// <summary>
-    /// Loaded from disk on first use, then shared by the scan and the downloads.
+    /// Loaded from disk on first use, then shared by the scan and the downloads; parallel first
+    /// uses all get the one dictionary that is stored.
     /// </summary>
     private System.Collections.Concurrent.ConcurrentDictionary<string, HashEntry> Hashes =>
-        _hashes ??= LoadHashes();
+        LazyInitializer.EnsureInitialized(ref _hashes, LoadHashes);
 
     /// <summary>SHA1 файла: из кеша — если с прошлого запуска размер и время не менялись.
     /// fresh — всегда считает заново</summary>

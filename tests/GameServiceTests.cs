@@ -38,6 +38,10 @@ public class GameServiceTests
         Assert.Contains("Memory: -Xmx4096m -Xms2048m", log);
         Assert.Contains("-Dfml.ignorePatchDiscrepancies=true", log);
         Assert.Contains("Connecting to localhost:25570", log);
+        // A manifest may leave out jvm_args.
+        var plain = await game.Launch(new Manifest { Minecraft = "1.20.1" }, version, session, 2048, "Test");
+        await plain.WaitForExitAsync();
+        Assert.Equal(0, plain.ExitCode);
     }
 
     [Fact]
@@ -64,6 +68,8 @@ public class GameServiceTests
         Assert.Contains("Memory: -Xmx1024m -Xms1024m", dir.Read("launcher_game.log"));
         // Before 1.20 the server goes as a host and a port of their own.
         Assert.Contains("Connecting to localhost, port 25570", dir.Read("launcher_game.log"));
+        // The game's last words, on stderr as it exits, reach the log too.
+        Assert.Contains("java.lang.IllegalStateException: Rendering overlay", dir.Read("launcher_game.log"));
         var crash = CrashReport.Find(dir.Path, started, process.ExitCode)!;
         Assert.Equal("Игра вылетела: Rendering overlay", crash.Reason);
         Assert.StartsWith(dir["crash-reports"], crash.File);

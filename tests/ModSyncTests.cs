@@ -66,6 +66,12 @@ public class ModSyncTests
         var (cached, online) = await sync.FetchManifest("http://127.0.0.1:9/manifest.json");
         Assert.False(online);
         Assert.Equal(5, cached.Files.Count);
+
+        // A manifest may leave out once and strict_dirs.
+        host.Site.Write("manifest.json", new JsonObject { ["files"] = new JsonArray(Entry(host, "mods/b.jar", "b")) }.ToJsonString());
+        (manifest, _) = await sync.FetchManifest(host.ManifestUrl);
+        await sync.Sync(manifest, host.ManifestUrl, _ => true, reports);
+        Assert.Equal("b", game.Read("mods/b.jar"));
     }
 
     [Fact]

@@ -124,7 +124,8 @@ public class SkinView : Border
         if (key == _loadedKey)
             return;
         // The key is recorded before the await, so a later call supersedes this one and the check
-        // after the download drops the stale result.
+        // after the download drops the stale result; a failed download puts the shown key back.
+        var shown = _loadedKey;
         _loadedKey = key;
 
         if (key is null)
@@ -149,7 +150,9 @@ public class SkinView : Border
         }
         catch
         {
-            // keep the last model on failure
+            // keep the last model on failure, and let this key be loaded again
+            if (key == _loadedKey)
+                _loadedKey = shown;
         }
     }
 

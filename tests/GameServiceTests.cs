@@ -65,11 +65,12 @@ public class GameServiceTests
         await process.WaitForExitAsync();
 
         Assert.Equal(1, process.ExitCode);
-        Assert.Contains("Memory: -Xmx1024m -Xms1024m", dir.Read("launcher_game.log"));
+        var log = dir.Read("launcher_game.log");
+        Assert.Contains("Memory: -Xmx1024m -Xms1024m", log);
         // Before 1.20 the server goes as a host and a port of their own.
-        Assert.Contains("Connecting to localhost, port 25570", dir.Read("launcher_game.log"));
+        Assert.Contains("Connecting to localhost, port 25570", log);
         // The game's last words, on stderr as it exits, reach the log too.
-        Assert.Contains("java.lang.IllegalStateException: Rendering overlay", dir.Read("launcher_game.log"));
+        Assert.Contains("java.lang.IllegalStateException: Rendering overlay", log);
         var crash = CrashReport.Find(dir.Path, started, process.ExitCode)!;
         Assert.Equal("Игра вылетела: Rendering overlay", crash.Reason);
         Assert.StartsWith(dir["crash-reports"], crash.File);

@@ -163,7 +163,7 @@ public class GameService
         /// Array-based async reads go through the Memory overload, so they are counted as well.
         /// </summary>
         public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
-            ReadAsync(MemoryExtensions.AsMemory(buffer, offset, count), ct).AsTask();
+            ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
 
         /// <summary>
         /// Disposing the wrapper also disposes the network stream it wraps.

@@ -181,12 +181,12 @@ public class ModSync(HttpClient http, string gameDir)
             if (manifest.AllowCustomMods) CopyCustomMods(expected);
 
             // в strict-папках удаляем всё, чего нет в манифесте
-            foreach (var rel in manifest.StrictDirs.Select(SafeJoin))
+            foreach (var dir in manifest.StrictDirs.Select(SafeJoin))
             {
-                if (!Directory.Exists(rel)) continue;
+                if (!Directory.Exists(dir)) continue;
                 // Only the folder's top level is scanned. Paths come from SafeJoin's full path, so
                 // they compare directly with expected, ignoring case.
-                foreach (var f in Directory.GetFiles(rel))
+                foreach (var f in Directory.GetFiles(dir))
                 {
                     // *.part — недокачанные файлы, убираем только при проверке файлов
                     var ext = Path.GetExtension(f).ToLowerInvariant();
